@@ -13,6 +13,8 @@ namespace AlvaVio.Tests
     // Runs the built service under mono against the stand-in's database (stubs/pgstart.sh must have run).
     public class ServiceTests
     {
+        private const string Database = "Host=127.0.0.1;Port=55432;Database=ALVAVIO;Username=sapdi;Password=sapdi";
+
         [Fact]
         public void StartsAndAnswersHealthWithTheConfiguredCompanyDb()
         {
@@ -110,11 +112,7 @@ namespace AlvaVio.Tests
 
         private static object Sql(string sql, int docEntry, int docNum, string status)
         {
-            var config = Service.Settings();
-            var hostPort = ((string)config["sapServer"]).Split(':');
-            var connectionString = "Host=" + hostPort[0] + ";Port=" + hostPort[1] + ";Database=" + config["companyDb"] +
-                                   ";Username=" + config["dbUser"] + ";Password=" + config["dbPassword"];
-            using (var connection = new NpgsqlConnection(connectionString))
+            using (var connection = new NpgsqlConnection(Database))
             using (var command = new NpgsqlCommand(sql, connection))
             {
                 connection.Open();
@@ -140,7 +138,7 @@ namespace AlvaVio.Tests
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var config = Settings();
+            var config = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "src", "appsettings.json"))).AsObject();
             config["listenPort"] = Port;
             change?.Invoke(config);
             File.WriteAllText(Path.Combine(folder, "appsettings.json"), config.ToJsonString());
@@ -156,11 +154,6 @@ namespace AlvaVio.Tests
 
         public int Port { get; }
         public string[] StartLines { get; }
-
-        public static JsonObject Settings()
-        {
-            return JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "src", "appsettings.json"))).AsObject();
-        }
 
         public (int Status, JsonNode Json) Send(string requestLine)
         {
