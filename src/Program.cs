@@ -51,10 +51,12 @@ namespace AlvaVio
                     var method = parts.Length > 0 ? parts[0].ToUpperInvariant() : "";
                     var path = parts.Length > 1 ? parts[1] : "";
 
+                    string apiKey = null;
                     while (true)
                     {
                         var header = reader.ReadLine();
                         if (string.IsNullOrEmpty(header)) break;
+                        if (header.StartsWith("X-Api-Key:", StringComparison.OrdinalIgnoreCase)) apiKey = header.Substring(10).Trim();
                     }
 
                     if (method == "GET" && path == "/health")
@@ -78,6 +80,12 @@ namespace AlvaVio
 
                     if (method == "POST" && match.Success)
                     {
+                        if (string.IsNullOrEmpty(Config.ApiKey) || apiKey != Config.ApiKey)
+                        {
+                            WriteJson(stream, 401, new { success = false, message = "No autorizado: falta la cabecera X-Api-Key o no es valida" });
+                            return;
+                        }
+
                         var docNum = int.Parse(match.Groups[1].Value);
                         var result = ReleaseByDocNum(docNum);
                         WriteJson(stream, result.Success ? 200 : 502, result);
@@ -102,10 +110,11 @@ namespace AlvaVio
             lock (SapLock)
             {
                 Company company = null;
+                ProductionOrders po = null;
                 try
                 {
                     company = ConnectCompany();
-                    var po = (ProductionOrders)company.GetBusinessObject(BoObjectTypes.oProductionOrders);
+                    po = (ProductionOrders)company.GetBusinessObject(BoObjectTypes.oProductionOrders);
                     var docEntry = FindDocEntryByDocNum(company, docNum);
                     if (docEntry <= 0)
                     {
@@ -141,7 +150,9 @@ namespace AlvaVio
                 }
                 finally
                 {
+                    ReleaseComObject(po);
                     if (company != null && company.Connected) company.Disconnect();
+                    ReleaseComObject(company);
                 }
             }
         }
@@ -176,6 +187,7 @@ namespace AlvaVio
             finally
             {
                 if (company != null && company.Connected) company.Disconnect();
+                ReleaseComObject(company);
             }
         }
 
@@ -207,17 +219,36 @@ namespace AlvaVio
         private static int FindDocEntryByDocNum(Company company, int docNum)
         {
             var rs = (Recordset)company.GetBusinessObject(BoObjectTypes.BoRecordset);
-            rs.DoQuery("SELECT \"DocEntry\" FROM \"OWOR\" WHERE \"DocNum\" = " + docNum);
-            if (rs.EoF) return 0;
-            return Convert.ToInt32(rs.Fields.Item("DocEntry").Value);
+            try
+            {
+                rs.DoQuery("SELECT \"DocEntry\" FROM \"OWOR\" WHERE \"DocNum\" = " + docNum);
+                if (rs.EoF) return 0;
+                return Convert.ToInt32(rs.Fields.Item("DocEntry").Value);
+            }
+            finally
+            {
+                ReleaseComObject(rs);
+            }
         }
 
         private static string ReadOworStatus(Company company, int docEntry)
         {
             var rs = (Recordset)company.GetBusinessObject(BoObjectTypes.BoRecordset);
-            rs.DoQuery("SELECT \"Status\" FROM \"OWOR\" WHERE \"DocEntry\" = " + docEntry);
-            if (rs.EoF) return "";
-            return Convert.ToString(rs.Fields.Item("Status").Value);
+            try
+            {
+                rs.DoQuery("SELECT \"Status\" FROM \"OWOR\" WHERE \"DocEntry\" = " + docEntry);
+                if (rs.EoF) return "";
+                return Convert.ToString(rs.Fields.Item("Status").Value);
+            }
+            finally
+            {
+                ReleaseComObject(rs);
+            }
+        }
+
+        private static void ReleaseComObject(object comObject)
+        {
+            if (comObject != null && Marshal.IsComObject(comObject)) Marshal.ReleaseComObject(comObject);
         }
 
         private static string StatusToOwor(BoProductionOrderStatusEnum status)
@@ -239,7 +270,6 @@ namespace AlvaVio
             var statusText = statusCode == 200 ? "OK" : statusCode == 404 ? "Not Found" : "Error";
             var header = "HTTP/1.1 " + statusCode + " " + statusText + "\r\n" +
                          "Content-Type: application/json; charset=utf-8\r\n" +
-                         "Access-Control-Allow-Origin: *\r\n" +
                          "Content-Length: " + body.Length + "\r\n" +
                          "Connection: close\r\n\r\n";
             var headerBytes = Encoding.ASCII.GetBytes(header);
@@ -259,6 +289,7 @@ namespace AlvaVio
         public string SapPassword { get; set; }
         public string DbUser { get; set; }
         public string DbPassword { get; set; }
+        public string ApiKey { get; set; }
 
         public static AppConfig Load(string path)
         {
@@ -274,7 +305,8 @@ namespace AlvaVio
                 SapUser = Get(dict, "sapUser", ""),
                 SapPassword = Get(dict, "sapPassword", ""),
                 DbUser = Get(dict, "dbUser", ""),
-                DbPassword = Get(dict, "dbPassword", "")
+                DbPassword = Get(dict, "dbPassword", ""),
+                ApiKey = Get(dict, "apiKey", "")
             };
         }
 

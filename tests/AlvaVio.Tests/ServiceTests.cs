@@ -13,6 +13,7 @@ namespace AlvaVio.Tests
     // Runs the built service under mono against the stand-in's database (stubs/pgstart.sh must have run).
     public class ServiceTests
     {
+        private const string Key = "\r\nX-Api-Key: clave";
         private const string Database = "Host=127.0.0.1;Port=55432;Database=ALVAVIO;Username=sapdi;Password=sapdi";
 
         [Fact]
@@ -55,9 +56,13 @@ namespace AlvaVio.Tests
             PutOrder(9102, 9002, "P");
             PutOrder(9103, 9003, "L");
             PutOrder(9104, 9004, null);
-            using (var service = new Service(null))
+            using (var service = new Service(config => config["apiKey"] = "clave"))
             {
                 var response = service.Send("POST /api/workorders/9001/release HTTP/1.1");
+                Assert.Equal(401, response.Status);
+                Assert.Equal("P", OrderStatus(9101));
+
+                response = service.Send("POST /api/workorders/9001/release HTTP/1.1" + Key);
                 Assert.Equal(200, response.Status);
                 Assert.Equal(9101, (int)response.Json["DocEntry"]);
                 Assert.Equal("P", (string)response.Json["PreviousOworStatus"]);
@@ -65,19 +70,19 @@ namespace AlvaVio.Tests
                 Assert.True((bool)response.Json["Changed"]);
                 Assert.Equal("R", OrderStatus(9101));
 
-                response = service.Send("POST /api/workorders/9001/release HTTP/1.1");
+                response = service.Send("POST /api/workorders/9001/release HTTP/1.1" + Key);
                 Assert.Equal(200, response.Status);
                 Assert.False((bool)response.Json["Changed"]);
 
-                response = service.Send("POST /api/productionorder/releasebydocnum/9002 HTTP/1.1");
+                response = service.Send("POST /api/productionorder/releasebydocnum/9002 HTTP/1.1" + Key);
                 Assert.Equal(200, response.Status);
                 Assert.Equal("R", OrderStatus(9102));
 
-                response = service.Send("POST /api/workorders/9004/release HTTP/1.1");
+                response = service.Send("POST /api/workorders/9004/release HTTP/1.1" + Key);
                 Assert.Equal(502, response.Status);
                 Assert.Equal("No existe Work Order con OWOR.DocNum 9004", (string)response.Json["Message"]);
 
-                response = service.Send("POST /api/workorders/9003/release HTTP/1.1");
+                response = service.Send("POST /api/workorders/9003/release HTTP/1.1" + Key);
                 Assert.Equal(502, response.Status);
                 Assert.StartsWith("DI API ", (string)response.Json["Message"]);
                 Assert.Equal("L", OrderStatus(9103));
